@@ -165,8 +165,8 @@ namespace Tordezo.Tools.NetworkUtils
     {
       this.OpenConfig();
 
-      // The upper bound counts every child node of Connections.
-      if (id < 0 || id > _config.SelectSingleNode("//Connections").ChildNodes.Count)
+      // Numbers start at 1. The upper bound counts every child node of Connections.
+      if (id < 1 || id > _config.SelectSingleNode("//Connections").ChildNodes.Count)
         Console.WriteLine("con_remove failed: the specified index is out of bound");
       else
       {
@@ -215,14 +215,14 @@ namespace Tordezo.Tools.NetworkUtils
     }
 
     /// <summary>
-    /// Fills the buffer from a cryptographic random source and turns the bytes into text with the
-    /// system default code page.
+    /// Fills the buffer from a cryptographic random source and turns each byte into one character
+    /// (Latin-1), so the salt is always size characters long, as DecryptValue expects.
     /// </summary>
     static private string CreateSalt(int size)
     {
       byte[] data = new byte[size];
       RandomNumberGenerator.Create().GetBytes(data);
-      return Encoding.Default.GetString(data);
+      return Encoding.Latin1.GetString(data);
     }
 
     private const string KEY = "{00000000-0000-0000-0000-000000000000}";

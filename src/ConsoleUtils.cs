@@ -64,10 +64,10 @@ namespace Tordezo.Tools.NetworkUtils
               currentValue += c;
             else
             {
-              // The switch name ends here and is stored with an empty value for now. Add throws if
-              // the same switch appears twice.
+              // The switch name ends here and is stored with an empty value for now. A switch
+              // given twice keeps the later one.
               if (isSwitch)
-                ret.Add(currentSwitch, String.Empty);
+                ret[currentSwitch] = String.Empty;
               else
               {
                 // This is the value for the most recent switch. The indexer overwrites the empty

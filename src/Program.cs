@@ -241,6 +241,30 @@ namespace Tordezo.Tools.NetworkUtils
     }
 
     /// <summary>
+    /// Sets action from the word given to the switch, when the switch is present. A word other
+    /// than install, uninstall or nochange prints a message and leaves the action as it was.
+    /// </summary>
+    private static void SetActionFromArgs(System.Collections.Generic.Dictionary<string, string> commands, string switchName, ref Tordezo.Extensibility.Packages.Component.ComponentAction action)
+    {
+      if (!commands.ContainsKey(switchName)) return;
+      switch (commands[switchName])
+      {
+        case "install":
+          action = Tordezo.Extensibility.Packages.Component.ComponentAction.caInstall;
+          break;
+        case "uninstall":
+          action = Tordezo.Extensibility.Packages.Component.ComponentAction.caUninstall;
+          break;
+        case "nochange":
+          action = Tordezo.Extensibility.Packages.Component.ComponentAction.caNone;
+          break;
+        default:
+          Console.WriteLine("Invalid " + switchName + " specified, keeping the default action");
+          break;
+      }
+    }
+
+    /// <summary>
     /// Prints each add-on's name and version, with blank lines before and after.
     /// </summary>
     private static void ListAddons(IAddons installedAddons)

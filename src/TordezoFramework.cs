@@ -61,6 +61,8 @@ namespace Tordezo.Tools.NetworkUtils
             if (!Initialize())
                 return false;
 
+            // Cleared before each database, so CancelledUpdate speaks only of this one.
+            (_eventHandler as FrameworkEventHandler).CancelledUpdate = false;
             CLoginInfo login = null;
             try
             {
@@ -102,6 +104,17 @@ namespace Tordezo.Tools.NetworkUtils
                 return true;
 
             return InitializeFramework(0);
+        }
+
+        /// <summary>
+        /// Creates the event handler and hands it to the platform's initialization, which sends
+        /// its prompts and errors there from then on.
+        /// </summary>
+        private bool InitializeFramework(int parentWindow)
+        {
+            _eventHandler = new FrameworkEventHandler();
+            Instances.Application.InitializeFramework(_eventHandler, parentWindow);
+            return Initialized;
         }
 
         internal CPhoenixApp PhoenixApplication
@@ -153,12 +166,12 @@ namespace Tordezo.Tools.NetworkUtils
         }
 
         /// <summary>
-        /// Uses a 24-hour clock with no time zone, for example 2024-03-05 14:07:09. The separators
-        /// come from the current culture because no provider is passed.
+        /// Uses a 24-hour clock with no time zone, for example 2024-03-05 14:07:09. The invariant
+        /// culture keeps these separators whatever the current culture is.
         /// </summary>
         internal static string FormatISODate(DateTime time)
         {
-            return string.Format("{0:yyyy-MM-dd HH:mm:ss}", time);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss}", time);
         }
         #endregion
 
@@ -377,11 +390,13 @@ namespace Tordezo.Tools.NetworkUtils
                     }
                     
                     // This is reached only when every shared part is equal but the strings differ,
-                    // for example through extra parts or leading zeros. Equal-length leftovers
-                    // such as "1.01" against "1.1" fall through to asInstalledHigherVersion.
+                    // for example through extra parts or leading zeros. Equal-length versions such
+                    // as "1.01" against "1.1" are the same version.
                     if(sAddonVersion.Length > sInstalledAddonVersion.Length)
                         return Info.AddonStateEnum.asInstalledLowerVersion;
-                    return Info.AddonStateEnum.asInstalledHigherVersion;
+                    if (sAddonVersion.Length < sInstalledAddonVersion.Length)
+                        return Info.AddonStateEnum.asInstalledHigherVersion;
+                    return Info.AddonStateEnum.asInstalledSameVersion;
                 }
             }
             // Returned when installedAddons is empty as well as when no ID matches.
@@ -411,6 +426,7 @@ namespace Tordezo.Tools.NetworkUtils
         internal bool CancelledUpdate
         {
             get { return _cancelledUpdate; }
+            set { _cancelledUpdate = value; }
         }
         #endregion
 
@@ -449,8 +465,6 @@ namespace Tordezo.Tools.NetworkUtils
                 case "{461346AB-76EB-4A9B-8A26-0B99593DA06F}":
                     return VbMsgBoxResult.vbNo;
                 case "{DF01B3BD-0BDD-44AF-AC87-59A35F920F0F}":	// update database?
-                    // Reset on each prompt so CancelledUpdate reflects only the latest database.
-                    _cancelledUpdate = false;
                     Console.WriteLine("This database is not up to date");
                     switch (_dbUpdate)
                     {
