@@ -11,10 +11,10 @@ namespace Tordezo.Tools.NetworkUtils.Tests
   {
     private const string AddonXml = "<Addon ID=\"{6F9619FF-8B86-D011-B42D-00C04FC964FF}\" Name=\"Sales\" Version=\"{0}\"/>";
 
-    private string Deploy(string version)
+    private string Deploy(string version, string language = "en_US.UTF-8")
     {
       string file = WriteFile("sales" + version + ".sxm", AddonXml.Replace("{0}", version));
-      return Run("/dbupdate", "yes", "/deploysxm", file, "/addon_list", "/connectionstring", "Data Source=crm.db");
+      return RunIn(language, "/dbupdate", "yes", "/deploysxm", file, "/addon_list", "/connectionstring", "Data Source=crm.db");
     }
 
     private string Param(string name)
@@ -26,8 +26,7 @@ namespace Tordezo.Tools.NetworkUtils.Tests
     public void DeployInstallsAndListsTheAddonAndRenewsTheCatalogMarkers()
     {
       // A culture whose time separator is '.' must not change the stored dates.
-      string file = WriteFile("sales.sxm", AddonXml.Replace("{0}", "1.0"));
-      string output = RunIn("fi_FI.UTF-8", "/dbupdate", "yes", "/deploysxm", file, "/connectionstring", "Data Source=crm.db");
+      string output = Deploy("1.0", "fi_FI.UTF-8");
       Assert.Contains("SXM installation successfull", output);
       string users = Param("LastCommitUsers");
       Assert.Equal(users + Param("LastCommit"), Param("LastCommitViewsRefresh"));
