@@ -68,7 +68,10 @@ namespace Tordezo.Tools.NetworkUtils
         _config.XmlResolver = null;
         string configPath = this.ConfigPath;
         if (File.Exists(configPath))
-          _config.Load(configPath);
+        {
+          try { _config.Load(configPath); }
+          catch (System.Xml.XmlException) { _config.RemoveAll(); }
+        }
 
         // Create default file
         if (_config.DocumentElement == null)
@@ -77,6 +80,7 @@ namespace Tordezo.Tools.NetworkUtils
           Console.WriteLine("a new one was created (<All Users>\\Tordezo\\Tordezo Enterprise\\networkutils.xml)");
           _config.AppendChild(_config.CreateElement("Config"));
           _config.DocumentElement.AppendChild(_config.CreateElement("Connections"));
+          Directory.CreateDirectory(Path.GetDirectoryName(configPath));
           _config.Save(configPath);
         }
 
@@ -165,8 +169,8 @@ namespace Tordezo.Tools.NetworkUtils
     {
       this.OpenConfig();
 
-      // Numbers start at 1. The upper bound counts every child node of Connections.
-      if (id < 1 || id > _config.SelectSingleNode("//Connections").ChildNodes.Count)
+      // Numbers start at 1. The upper bound counts the Connection elements only.
+      if (id < 1 || id > _config.SelectNodes("//Connection").Count)
         Console.WriteLine("con_remove failed: the specified index is out of bound");
       else
       {
@@ -221,7 +225,7 @@ namespace Tordezo.Tools.NetworkUtils
     static private string CreateSalt(int size)
     {
       byte[] data = new byte[size];
-      RandomNumberGenerator.Create().GetBytes(data);
+      RandomNumberGenerator.Fill(data);
       return Encoding.Latin1.GetString(data);
     }
 
