@@ -16,7 +16,7 @@ namespace Tordezo.Tools.NetworkUtils
   {
     string _connectionString = String.Empty;
     string _name = String.Empty;
-    string _usename = String.Empty;
+    string _username = String.Empty;
     string _password = String.Empty;
 
     internal ConfigEntry()
@@ -28,13 +28,13 @@ namespace Tordezo.Tools.NetworkUtils
     {
       _connectionString = connectionString;
       _name = name;
-      _usename = username;
+      _username = username;
       _password = password;
     }
 
     internal string ConnectionString { get { return _connectionString; } set { _connectionString = value; } }
     internal string Name { get { return _name; } set { _name = value; } }
-    internal string Username { get { return _usename; } set { _usename = value; } }
+    internal string Username { get { return _username; } set { _username = value; } }
     internal string Password { get { return _password; } set { _password = value; } }
   }
   #endregion
