@@ -22,7 +22,7 @@ namespace Tordezo.Tools.NetworkUtils
       foreach (string arg in args)
       {
         if (!String.IsNullOrEmpty(command)) command += " ";
-        if (arg.Length > 0 && Convert.ToChar(arg.Substring(0, 1)) == COMMAND_CHAR)
+        if (arg.Length > 0 && arg[0] == COMMAND_CHAR)
           command += arg;
         else
           command += "\"" + arg + "\"";
