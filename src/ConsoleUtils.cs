@@ -36,7 +36,7 @@ namespace Tordezo.Tools.NetworkUtils
     /// becomes that switch's value. For example, /con_add "a b" /con_list gives con_add = "a b" and
     /// con_list = "".
     /// </summary>
-    public static Dictionary<string, string> GetArgsDictionary(string args)
+    public static Dictionary<string, string> GetArgsDictionary(string commandLine)
     {
       bool inQuotes = false;
       bool isSwitch = false;
@@ -44,7 +44,7 @@ namespace Tordezo.Tools.NetworkUtils
       string currentValue = String.Empty;
       Dictionary<string, string> ret = new Dictionary<string, string>();
 
-      foreach (char c in args)
+      foreach (char c in commandLine)
       {
         switch (c)
         {
